@@ -708,7 +708,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
             {
                 string columnName = StringUtils.CamelCaseToUnderScore(propertyInfo.Name);
 
-                object value = useClassInfo ? GetValueFromClassInfo(propertyInfo, classInfo) : GetValueFromClassInfo(propertyInfo, whereParam);
+                object value = useClassInfo ? GetValueFromClassInfo(classInfoType.GetField(propertyInfo.Name), classInfo) : GetValueFromClassInfo(propertyInfo, whereParam);
 
                 if (isFirst)
                 {
@@ -982,7 +982,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;");
 
-                string tmp = string.Format("SELECT COALESCE((SELECT 1 FROM `{0}`.`{1}` {2}), 0)", connection.Database, tableName, whereString);
+                string tmp = string.Format("SELECT COALESCE((SELECT 1 FROM `{0}`.`{1}` {2} LIMIT 1), 0);", connection.Database, tableName, whereString);
 
                 query.AppendLine(tmp);
 
@@ -1009,7 +1009,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
                 query.Append(tmp);
 
                 MakeWhereParam(ref query, classInfoType, default(T), whereParameters);
-                query.AppendLine("), 0)");
+                query.AppendLine(" LIMIT 1), 0);");
 
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ COMMITTED;");

@@ -54,6 +54,24 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
             Assert.True(db.SelectExist<ShopItem>(new { itemName = "pear" }));
             Assert.False(db.SelectExist<ShopItem>(new { itemName = "fig" }));
         }
+
+        [Fact]
+        public void SelectExistRunsWithNolock()
+        {
+            DBConnector db = TestDatabase.Connector();
+
+            Assert.True(db.SelectExist<ShopItem>("WHERE item_id = 1", true));
+            Assert.False(db.SelectExist<ShopItem>(new { itemId = 9 }, true));
+        }
+
+        [Fact]
+        public void SelectExistIsTrueWhenSeveralRowsMatch()
+        {
+            DBConnector db = TestDatabase.Connector();
+
+            Assert.True(db.SelectExist<ShopItem>("WHERE price >= 100"));
+            Assert.True(db.SelectExist<ShopItem>(new { createdAt = TestDatabase.SeedTime }));
+        }
         #endregion
 
         #region SingleSelect
@@ -145,6 +163,24 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
             db.Update(rows, new[] { "price" });
             Assert.Equal(new[] { ("apple", 101), ("pear", 151), ("plum", 51) }, db.Select<ShopItem>().Select(item => (item.itemName, item.price)));
             db.Update(rows);
+            Assert.Equal(new[] { "apple!", "pear!", "plum!" }, Names(db.Select<ShopItem>()));
+        }
+
+        [Fact]
+        public void UpdateAListByNamedWhereColumnsReadsEachEntitysValue()
+        {
+            DBConnector db = TestDatabase.Connector();
+            IList<ShopItem> rows = db.Select<ShopItem>();
+
+            foreach (ShopItem row in rows)
+            {
+                row.itemName += "!";
+                row.price *= 2;
+            }
+
+            db.Update(rows, new { itemId = 0 }, new[] { "price" });
+            Assert.Equal(new[] { ("apple", 200), ("pear", 300), ("plum", 100) }, db.Select<ShopItem>().Select(item => (item.itemName, item.price)));
+            db.Update(rows, new { itemId = 0 });
             Assert.Equal(new[] { "apple!", "pear!", "plum!" }, Names(db.Select<ShopItem>()));
         }
         #endregion
