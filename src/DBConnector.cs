@@ -1052,6 +1052,22 @@ namespace PelveBex.EvveRel.Orm.Dapper
             }
         }
 
+        public T SingleSelect<T>(string whereString, string[] selectParams, bool withNolock = false) where T : class
+        {
+            using (IDbConnection connection = OpenConnection())
+            {
+                return connection.Query<T>(MakeSingleSelectQuery<T>(connection, withNolock, whereString, selectParams)).SingleOrDefault();
+            }
+        }
+
+        public T SingleSelect<T>(T classInfo, bool withNolock = false) where T : class
+        {
+            using (IDbConnection connection = OpenConnection())
+            {
+                return connection.Query<T>(MakeSingleSelectQuery(classInfo, connection, withNolock)).SingleOrDefault();
+            }
+        }
+
         public UInt64 Insert<T>(T classInfo) where T : class
         {
             using (IDbConnection connection = OpenConnection())

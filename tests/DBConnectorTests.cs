@@ -86,6 +86,25 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
             Assert.Null(db.SingleSelect<ShopItem>(new { itemId = 9 }));
             Assert.Null(db.SingleSelect<ShopItem>("WHERE item_id = 9", true));
         }
+
+        [Fact]
+        public void SingleSelectByWhereStringReadsChosenColumns()
+        {
+            DBConnector db = TestDatabase.Connector();
+
+            ShopItem plum = db.SingleSelect<ShopItem>("WHERE price < 100", new[] { "itemName" }, true);
+            Assert.Equal(("plum", 0), (plum.itemName, plum.price));
+        }
+
+        [Fact]
+        public void SingleSelectReadsAnEntityBackByItsKey()
+        {
+            DBConnector db = TestDatabase.Connector();
+
+            ShopItem pear = db.SingleSelect(new ShopItem { itemId = 2, itemName = "fig" });
+            Assert.Equal(("pear", 150), (pear.itemName, pear.price));
+            Assert.Null(db.SingleSelect(new ShopItem { itemId = 9 }, true));
+        }
         #endregion
 
         #region Insert
