@@ -171,16 +171,10 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
         public void UpdateAListByKeyWithEveryOrChosenColumns()
         {
             DBConnector db = TestDatabase.Connector();
-            IList<ShopItem> rows = db.Select<ShopItem>();
-
-            foreach (ShopItem row in rows)
-            {
-                row.itemName += "!";
-                row.price += 1;
-            }
+            IList<ShopItem> rows = SelectAndChange(db);
 
             db.Update(rows, new[] { "price" });
-            Assert.Equal(new[] { ("apple", 101), ("pear", 151), ("plum", 51) }, db.Select<ShopItem>().Select(item => (item.itemName, item.price)));
+            Assert.Equal(new[] { ("apple", 200), ("pear", 300), ("plum", 100) }, db.Select<ShopItem>().Select(item => (item.itemName, item.price)));
             db.Update(rows);
             Assert.Equal(new[] { "apple!", "pear!", "plum!" }, Names(db.Select<ShopItem>()));
         }
@@ -189,13 +183,7 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
         public void UpdateAListByNamedWhereColumnsReadsEachEntitysValue()
         {
             DBConnector db = TestDatabase.Connector();
-            IList<ShopItem> rows = db.Select<ShopItem>();
-
-            foreach (ShopItem row in rows)
-            {
-                row.itemName += "!";
-                row.price *= 2;
-            }
+            IList<ShopItem> rows = SelectAndChange(db);
 
             db.Update(rows, new { itemId = 0 }, new[] { "price" });
             Assert.Equal(new[] { ("apple", 200), ("pear", 300), ("plum", 100) }, db.Select<ShopItem>().Select(item => (item.itemName, item.price)));
@@ -218,6 +206,18 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
             Assert.Equal(0u, db.SelectCount<ShopItem>(""));
         }
         #endregion
+
+        private static IList<ShopItem> SelectAndChange(DBConnector db)
+        {
+            IList<ShopItem> rows = db.Select<ShopItem>();
+            foreach (ShopItem row in rows)
+            {
+                row.itemName += "!";
+                row.price *= 2;
+            }
+
+            return rows;
+        }
 
         private static string[] Names(IList<ShopItem> rows)
         {
