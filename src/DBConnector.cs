@@ -610,8 +610,8 @@ namespace PelveBex.EvveRel.Orm.Dapper
             bool isFirstColumn = true;
             foreach (TableColumnInfo tableColumnInfo in tableColumnInfos)
             {
-                // Key가 아닌 Column에 대하여서만 Update
-                if (tableColumnInfo.columnKey.Equals(""))
+                // Primary Key가 아닌 Column에 대하여서만 Update
+                if (!tableColumnInfo.columnKey.Equals("PRI"))
                 {
                     FieldInfo fieldInfo = classInfoType.GetField(StringUtils.UnderScoreToCamelCase(tableColumnInfo.columnName, false));
                     object value = GetValueFromClassInfo(fieldInfo, classInfo);
@@ -730,7 +730,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
 
             foreach (TableColumnInfo tableColumnInfo in tableColumnInfos)
             {
-                if (!string.IsNullOrWhiteSpace(tableColumnInfo.columnKey))
+                if (tableColumnInfo.columnKey.Equals("PRI"))
                 {
                     FieldInfo fieldInfo = classInfoType.GetField(StringUtils.UnderScoreToCamelCase(tableColumnInfo.columnName, false));
                     object value = GetValueFromClassInfo(fieldInfo, classInfo);
@@ -753,11 +753,15 @@ namespace PelveBex.EvveRel.Orm.Dapper
         private object GetValueFromClassInfo(FieldInfo fieldInfo, object classInfo)
         {
             object value;
-            Type fieldType = fieldInfo.FieldType;
+            Type fieldType = Nullable.GetUnderlyingType(fieldInfo.FieldType) ?? fieldInfo.FieldType;
 
             if (fieldType.Name.Equals("String"))
             {
                 value = "'" + MySqlHelper.EscapeString(Convert.ToString(fieldInfo.GetValue(classInfo))) + "'";
+            }
+            else if (fieldInfo.GetValue(classInfo) == null)
+            {
+                value = "NULL";
             }
             else if (fieldType.Name.Equals("DateTime"))
             {
@@ -778,7 +782,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
         private object GetValueFromClassInfo(PropertyInfo propertyInfo, object classInfo)
         {
             object value;
-            Type fieldType = propertyInfo.PropertyType;
+            Type fieldType = Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType;
 
             if (fieldType.Name.Equals("String"))
             {

@@ -42,21 +42,23 @@ namespace PelveBex.EvveRel.Orm.Dapper
         {
             try
             {
-                // The dictionary is static and GetDBConnector takes no lock, so concurrent first
-                // requests for an unloaded name can race on Add.
-                if (!dbConnecters.ContainsKey(connectorName))
+                // Check, add and read run under the Instance lock, so concurrent first requests
+                // for an unloaded name make one connector.
+                lock (lockObject)
                 {
-                    ConnectionStringSettings connectionSetting = ConfigurationManager.ConnectionStrings[connectorName];
-                    if (connectionSetting == null)
-                        throw new Exception(string.Format("Not Found ConnectionString[ConnectorName : {0}]", connectorName));
+                    if (!dbConnecters.ContainsKey(connectorName))
+                    {
+                        ConnectionStringSettings connectionSetting = ConfigurationManager.ConnectionStrings[connectorName];
+                        if (connectionSetting == null)
+                            throw new Exception(string.Format("Not Found ConnectionString[ConnectorName : {0}]", connectorName));
 
-                    DBConnector connector = new DBConnector(connectionSetting.ConnectionString);
-                    // Keyed by the configured Name; ConnectionStrings lookup is case-insensitive
-                    // while the dictionary is not, so a differently cased name throws a
-                    // duplicate-key error on Add.
-                    dbConnecters.Add(connectionSetting.Name, connector);
+                        DBConnector connector = new DBConnector(connectionSetting.ConnectionString);
+                        // Keyed by the configured Name; the dictionary ignores case as the
+                        // ConnectionStrings lookup does.
+                        dbConnecters.Add(connectionSetting.Name, connector);
+                    }
+                    return dbConnecters[connectorName];
                 }
-                return dbConnecters[connectorName];
             }
             catch (Exception ex)
             {
@@ -101,6 +103,6 @@ namespace PelveBex.EvveRel.Orm.Dapper
         private static readonly NLog.Logger logger = NLog.LogManager.GetLogger("DBConnector");
 
         // Field
-        private static Dictionary<string, DBConnector> dbConnecters = new Dictionary<string, DBConnector>();
+        private static Dictionary<string, DBConnector> dbConnecters = new Dictionary<string, DBConnector>(StringComparer.OrdinalIgnoreCase);
     }
 }

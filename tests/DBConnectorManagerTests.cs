@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -32,8 +34,10 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
             // The machine-wide LocalSqlServer is no MySQL connection string: Instance came up
             // because it was skipped.
             Assert.ThrowsAny<MySqlException>(() => DBConnectorManager.Instance.GetDBConnector(DBConnectorManager.LocalSqlServer));
-            DBConnector local = DBConnectorManager.Instance.GetDBConnector(DBConnectorManager.LocalMySqlServer);
-            Assert.Equal(3u, local.SelectCount<ShopItem>(""));
+            // Threads asking at once for the same unloaded name all get the one connector it makes.
+            Task<DBConnector>[] requests = Enumerable.Range(0, 4).Select(_ => Task.Factory.StartNew(() => DBConnectorManager.Instance.GetDBConnector(DBConnectorManager.LocalMySqlServer), TaskCreationOptions.LongRunning)).ToArray();
+            Assert.All(requests, request => Assert.Same(requests[0].Result, request.Result));
+            Assert.Equal(3u, requests[0].Result.SelectCount<ShopItem>(""));
         }
     }
 }

@@ -113,10 +113,11 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
         {
             DBConnector db = TestDatabase.Connector();
 
-            Assert.Equal(4ul, db.Insert(new ShopItem { itemId = 99, itemName = "fig", price = 70, createdAt = TestDatabase.SeedTime }));
+            Assert.Equal(4ul, db.Insert(new ShopItem { itemId = 99, itemName = "fig", price = 70 }));
             Assert.Equal(5ul, db.Insert(new ShopItem { itemId = 98, itemName = "kiwi", price = 80 }, new List<string> { "itemName" }));
             Assert.Equal(new[] { "fig", "kiwi" }, Names(db.Select<ShopItem>("WHERE item_id > 3")));
             Assert.Equal(1u, db.SelectCount<ShopItem>("WHERE price IS NULL"));
+            Assert.Equal(2u, db.SelectCount<ShopItem>("WHERE created_at IS NULL"));
         }
 
         [Fact]
@@ -140,7 +141,7 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
         {
             DBConnector db = TestDatabase.Connector();
             string name = "it's a \"quoted\" \\ name";
-            DateTime createdAt = new DateTime(2026, 12, 13, 22, 1, 2);
+            DateTime? createdAt = new DateTime(2026, 12, 13, 22, 1, 2);
 
             ulong id = db.Insert(new ShopItem { itemName = name, price = 1, createdAt = createdAt });
             ShopItem row = db.SingleSelect<ShopItem>(new { itemName = name });
@@ -158,6 +159,7 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
             pear.itemName = "big pear";
             pear.price = 160;
             db.Update(pear);
+            Assert.Equal("big pear", db.SingleSelect<ShopItem>(new { itemId = 2 }).itemName);
             pear.itemName = "pear";
             pear.price = 999;
             db.Update(pear, new[] { "itemName" });

@@ -13,7 +13,7 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
         public uint itemId;
         public string itemName;
         public int price;
-        public DateTime createdAt;
+        public DateTime? createdAt;
     }
 
     /// <summary>
@@ -34,7 +34,7 @@ namespace PelveBex.EvveRel.Orm.Dapper.Tests
                 connection.Open();
                 new MySqlCommand("DROP TABLE IF EXISTS shop_item;" +
                     " CREATE TABLE shop_item (item_id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY," +
-                    " item_name VARCHAR(50), price INT, created_at DATETIME);", connection).ExecuteNonQuery();
+                    " item_name VARCHAR(50), price INT, created_at DATETIME, KEY (item_name));", connection).ExecuteNonQuery();
             }
         }
 
