@@ -20,35 +20,34 @@ namespace PelveBex.EvveRel.Orm.Dapper
             }
 
             var split = underScoreString.Split('_');
-            var enumerable = new StringBuilder();
+            var camelCaseString = new StringBuilder();
             for (var i = 0; i < split.Length; i++)
             {
                 // Without an upper first character the first segment is kept exactly as written,
                 // so "USER_id" gives "USERId".
                 if (isFirstCharUpper == false && i == 0)
                 {
-                    enumerable.Append(split[i]);
+                    camelCaseString.Append(split[i]);
                     continue;
                 }
 
                 // Empty segments from doubled or edge underscores add nothing, so "a__b" gives
                 // "aB".
-                enumerable.Append(FirstCharUpper(split[i]));
+                camelCaseString.Append(FirstCharUpper(split[i]));
             }
 
-            return enumerable.ToString();
+            return camelCaseString.ToString();
         }
 
         public static string CamelCaseToUnderScore(string camelCase)
         {
             // Every upper letter after the first gets a leading underscore, so "userID" gives
             // "user_i_d".
-            var result = string.Concat(camelCase.Select((x, i) =>
+            return string.Concat(camelCase.Select((x, i) =>
                 i > 0 && char.IsUpper(x)
                     ? "_" + x
                     : x.ToString()
             )).ToLower();
-            return result;
         }
 
         private static string FirstCharUpper(string splitString)
