@@ -589,12 +589,12 @@ namespace PelveBex.EvveRel.Orm.Dapper
             sb.Append(") ");
         }
 
-        private void MakeInsertParam(ref StringBuilder sb, string[] selectParams)
+        private void MakeInsertParam(ref StringBuilder sb, string[] insertParams)
         {
             sb.Append("(");
-            foreach (var param in selectParams)
+            foreach (var param in insertParams)
             {
-                if (param == selectParams.Last())
+                if (param == insertParams.Last())
                 {
                     sb.Append("`" + StringUtils.CamelCaseToUnderScore(param) + "`");
                 }
@@ -677,15 +677,15 @@ namespace PelveBex.EvveRel.Orm.Dapper
             sb.Append(")");
         }
 
-        private void MakeInsertValue<T>(ref StringBuilder sb, Type classInfoType, T classInfo, string[] selectParams)
+        private void MakeInsertValue<T>(ref StringBuilder sb, Type classInfoType, T classInfo, string[] insertParams)
         {
             sb.Append("(");
-            foreach (var param in selectParams)
+            foreach (var param in insertParams)
             {
                 FieldInfo fieldInfo = classInfoType.GetField(StringUtils.UnderScoreToCamelCase(param, false));
                 object value = GetValueFromClassInfo(fieldInfo, classInfo);
 
-                if (param == selectParams.Last())
+                if (param == insertParams.Last())
                 {
                     sb.Append(value);
                 }
