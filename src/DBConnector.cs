@@ -273,7 +273,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
             string tableName = StringUtils.CamelCaseToUnderScore(classInfoType.Name);
             List<TableColumnInfo> tableColumns = databaseColumnInfos[tableName];
 
-            query.Append("INSERT INTO `" + connection.Database + "`.`" + StringUtils.CamelCaseToUnderScore(classInfoType.Name) + "` ");
+            query.Append("INSERT INTO `" + connection.Database + "`.`" + tableName + "` ");
             MakeInsertParam(ref query, tableColumns);
             query.Append("VALUES ");
             MakeInsertValue(ref query, classInfoType, classInfo, tableColumns);
@@ -289,7 +289,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
             Type classInfoType = typeof(T);
             string tableName = StringUtils.CamelCaseToUnderScore(classInfoType.Name);
 
-            query.Append("INSERT INTO `" + connection.Database + "`.`" + StringUtils.CamelCaseToUnderScore(classInfoType.Name) + "` ");
+            query.Append("INSERT INTO `" + connection.Database + "`.`" + tableName + "` ");
             MakeInsertParam(ref query, insertParams);
             query.Append("VALUES ");
             MakeInsertValue(ref query, classInfoType, classInfo, insertParams);
@@ -712,14 +712,12 @@ namespace PelveBex.EvveRel.Orm.Dapper
 
                 if (isFirst)
                 {
-                    string tmp = string.Format(" WHERE (`{0}` = {1})", columnName, value);
-                    sb.Append(tmp);
+                    sb.Append(string.Format(" WHERE (`{0}` = {1})", columnName, value));
                     isFirst = false;
                 }
                 else
                 {
-                    string tmp = string.Format(" AND (`{0}` = {1})", columnName, value);
-                    sb.Append(tmp);
+                    sb.Append(string.Format(" AND (`{0}` = {1})", columnName, value));
                 }
             }
         }
@@ -737,14 +735,12 @@ namespace PelveBex.EvveRel.Orm.Dapper
 
                     if (isFirst)
                     {
-                        string tmp = string.Format(" WHERE (`{0}` = {1})", tableColumnInfo.columnName, value);
-                        sb.Append(tmp);
+                        sb.Append(string.Format(" WHERE (`{0}` = {1})", tableColumnInfo.columnName, value));
                         isFirst = false;
                     }
                     else
                     {
-                        string tmp = string.Format(" AND (`{0}` = {1})", tableColumnInfo.columnName, value);
-                        sb.Append(tmp);
+                        sb.Append(string.Format(" AND (`{0}` = {1})", tableColumnInfo.columnName, value));
                     }
                 }
             }
@@ -963,9 +959,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;");
 
-                var tmp = "SELECT COUNT(1) FROM `" + connection.Database + "`.`" + tableName + "` " + whereString + ";";
-
-                query.AppendLine(tmp);
+                query.AppendLine("SELECT COUNT(1) FROM `" + connection.Database + "`.`" + tableName + "` " + whereString + ";");
 
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ COMMITTED;");
@@ -986,9 +980,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;");
 
-                string tmp = string.Format("SELECT COALESCE((SELECT 1 FROM `{0}`.`{1}` {2} LIMIT 1), 0);", connection.Database, tableName, whereString);
-
-                query.AppendLine(tmp);
+                query.AppendLine(string.Format("SELECT COALESCE((SELECT 1 FROM `{0}`.`{1}` {2} LIMIT 1), 0);", connection.Database, tableName, whereString));
 
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ COMMITTED;");
@@ -1009,8 +1001,7 @@ namespace PelveBex.EvveRel.Orm.Dapper
                 if (withNolock)
                     query.AppendLine("SET SESSION TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;");
 
-                string tmp = string.Format("SELECT COALESCE((SELECT 1 FROM `{0}`.`{1}` ", connection.Database, tableName);
-                query.Append(tmp);
+                query.Append(string.Format("SELECT COALESCE((SELECT 1 FROM `{0}`.`{1}` ", connection.Database, tableName));
 
                 MakeWhereParam(ref query, classInfoType, default(T), whereParameters);
                 query.AppendLine(" LIMIT 1), 0);");
